@@ -142,7 +142,7 @@ namespace CalvaVia
 
         private static ProcessorCatalog LoadCatalog()
         {
-            var request = (HttpWebRequest)WebRequest.Create("https://www.windowsservercatalog.com/data/windows-server-processor-models.json");
+            var request = (HttpWebRequest)WebRequest.Create(ServerCheck.CatalogAddress("/data/windows-server-processor-models.json"));
             // The 6500 ms applies both to the connection and to each read, and redirects are not
             // followed.
             request.Timeout = request.ReadWriteTimeout = 6500;
@@ -158,5 +158,22 @@ namespace CalvaVia
                 return Dossier.Serializer().Deserialize<ProcessorCatalog>(builder.ToString());
             }
         }
+    }
+
+    public sealed class ProcessorSnapshot
+    {
+        public string Name { get; set; }
+        public string Vendor { get; set; }
+        public string Identifier { get; set; }
+    }
+
+    // The processor list of the Windows Server catalog; the names follow its JSON.
+    public sealed class ProcessorCatalog { public List<ProcessorCatalogEntry> models { get; set; } }
+    public sealed class ProcessorCatalogEntry
+    {
+        public string processorName { get; set; }
+        public string vendor { get; set; }
+        public string[] editions { get; set; }
+        public bool? enabled { get; set; }
     }
 }
