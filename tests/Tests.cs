@@ -25,7 +25,7 @@ namespace CalvaVia
         }
 
         // Runs CalvaVia.exe --worker as Worker.Run does and reads back its Batch.
-        private static Batch Worker(string program, Request request, string variable = null, string value = null)
+        private static Batch RunWorker(string program, Request request, string variable = null, string value = null)
         {
             string input = Path.Combine(work, Guid.NewGuid().ToString("N") + ".json"), output = input + ".resultaat";
             Dossier.WriteJson(input, request);
@@ -63,7 +63,7 @@ namespace CalvaVia
 
             run("Worker: serverdiagnose op de voorbeeldserver", () =>
             {
-                var batch = Worker(exe, new Request { Kind = "server" });
+                var batch = RunWorker(exe, new Request { Kind = "server" });
                 var report = batch.ServerReport;
                 Require(State(report, "Hardwarecertificering") == "Aangetoond" && State(report, "Virtualisatievalidatie") == "Niet van toepassing" && State(report, "Processorvereisten") == "Aangetoond",
                     "De voorbeeldserver is niet uit de catalogus beoordeeld: " + string.Join("; ", report.Checks.Select(c => c.Check + ": " + c.State + " " + c.Details)));
@@ -77,7 +77,7 @@ namespace CalvaVia
                     .Replace("\"Dell Inc.\", \"Model\": \"PowerEdge R750\"", "\"QEMU\", \"Model\": \"Standard PC (Q35 + ICH9, 2009)\"").Replace("\"1.13.2\"", "\"pc-q35-8.1+pve2\"");
                 string file = Path.Combine(work, "wmi-proxmox.json");
                 File.WriteAllText(file, sample);
-                var report = Worker(exe, new Request { Kind = "server" }, "WMI_DATA", file).ServerReport;
+                var report = RunWorker(exe, new Request { Kind = "server" }, "WMI_DATA", file).ServerReport;
                 Require(report.Environment == "Proxmox VE" && State(report, "Virtualisatievalidatie") == "Voldoet niet" && State(report, "Hardwarecertificering") == "Niet vast te stellen"
                     && State(report, "Fysieke CPU van de host") == "Niet vastgesteld" && State(report, "CPU-profiel dat Windows ziet") == "Informatie" && report.OutcomeClass() == "fail",
                     "De VM is niet als gast beoordeeld: " + string.Join("; ", report.Checks.Select(c => c.Check + ": " + c.State)));
@@ -89,16 +89,16 @@ namespace CalvaVia
                 string offline = Path.Combine(Directory.CreateDirectory(Path.Combine(work, "offline")).FullName, "CalvaVia.exe");
                 File.Copy(exe, offline, true);
                 File.WriteAllText(offline + ".config", Regex.Replace(File.ReadAllText(exe + ".config"), "key=\"CatalogUrl\" value=\"[^\"]*\"", "key=\"CatalogUrl\" value=\"http://127.0.0.1:" + port + "\""));
-                var report = Worker(offline, new Request { Kind = "server" }).ServerReport;
+                var report = RunWorker(offline, new Request { Kind = "server" }).ServerReport;
                 Require(State(report, "Hardwarecertificering") == "Niet vast te stellen" && report.Checks.Single(c => c.Check == "Hardwarecertificering").Details.Contains("kon niet worden geraadpleegd")
                     && State(report, "Processorvereisten") == "Niet vastgesteld" && report.Verdict().StartsWith("Kosteloze systeemsupport niet vastgesteld"),
                     "Zonder catalogus is een oordeel geveld: " + string.Join("; ", report.Checks.Select(c => c.Check + ": " + c.State)));
             });
             run("Worker: onbekende diagnose en een lock-probe zonder bestand worden als fout gemeld", () =>
             {
-                var unknown = Worker(exe, new Request { Kind = "onbekend" });
+                var unknown = RunWorker(exe, new Request { Kind = "onbekend" });
                 Require(unknown.Findings.Count == 1 && unknown.Findings[0].Details.Contains("Onbekende diagnose.") && unknown.Findings[0].Area == "onbekend", "Onbekende diagnose niet gemeld.");
-                var probe = Worker(exe, new Request { Kind = "lock-probe", Path = Path.Combine(work, "ontbreekt.bin") });
+                var probe = RunWorker(exe, new Request { Kind = "lock-probe", Path = Path.Combine(work, "ontbreekt.bin") });
                 Require(probe.ProbeStatus == "Onbekende fout" && probe.Findings.Any(f => f.Name == "Tweede proces"), "Een ontbrekend bestand is als schrijven of blokkade gemeld.");
             });
             run("Dossier: handgeschreven JSON met bewijs laden, beoordelen en tonen", () =>
