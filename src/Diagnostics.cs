@@ -270,8 +270,10 @@ namespace CalvaVia
                 string value=Guid.NewGuid().ToString("N");
                 var free=Worker.Run(new Request{Kind="jet-probe",Path=database,Value=value},CancellationToken.None,12000);
                 string stored;
-                // The check uses a new connection opened after the first one has been disposed, so
-                // it sees what was stored rather than the state of that earlier session.
+                // The check uses a new connection opened after the first one has been disposed and
+                // the pool released, so it sees what was stored rather than the state of that
+                // earlier session.
+                OleDbConnection.ReleaseObjectPool();
                 using(var c2=new OleDbConnection(ConnectionString(database))){c2.Open();using(var cmd=new OleDbCommand("SELECT Payload FROM Probe WHERE ID=1",c2))stored=Convert.ToString(cmd.ExecuteScalar());}
                 // The test passes only when both hold: the probe reports "Geschreven" and the
                 // stored value equals the GUID.
