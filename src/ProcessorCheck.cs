@@ -147,7 +147,7 @@ namespace CalvaVia
             // followed.
             request.Timeout = request.ReadWriteTimeout = 6500;
             request.AllowAutoRedirect = false;
-            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var response = request.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
                 var builder = new StringBuilder();
